@@ -9,7 +9,7 @@ using System.Security.Principal;
 if (!OperatingSystem.IsWindows()) { throw new PlatformNotSupportedException("Windows service only"); }
 if (args.FirstOrDefault() == "--validate-install") { MachineStore.ValidateInstallPath(); return 0; }
 if (args.FirstOrDefault() == "--client") { return await ServiceClient.Request(); }
-if (args.FirstOrDefault() == "--ownership") { await PipeProtocol.Write(Console.OpenStandardOutput(), new { ok = true, result = new { enabled = MachineStore.Enabled() } }, CancellationToken.None); return 0; }
+if (args.FirstOrDefault() == "--ownership") { await GarviVex.Printer.Core.Frames.Write(Console.OpenStandardOutput(), new { ok = true, result = new { enabled = MachineStore.Enabled() } }, CancellationToken.None); return 0; }
 if (args.FirstOrDefault()=="--setup") { return await ServiceClient.Setup(); }
 // Raw print modes are launched as a child process, so the caller's group membership is the only
 // gate; anyone outside the agent's service SID gets exit code 5.
@@ -20,7 +20,7 @@ if (args.FirstOrDefault() is "--service-raw" or "--service-label")
     // One 30-second budget covers reading the request, so a stalled parent cannot hold the process
     // open.
     using var deadline = new CancellationTokenSource(TimeSpan.FromSeconds(30));
-    var input=await PipeProtocol.Read(Console.OpenStandardInput(), deadline.Token); var bytes=Convert.FromBase64String(AgentRuntime.Required(input,"bytes"));
+    var input=await GarviVex.Printer.Core.Frames.Read(Console.OpenStandardInput(), deadline.Token); var bytes=Convert.FromBase64String(AgentRuntime.Required(input,"bytes"));
     // Receipt bytes are validated before the machine lock is taken, so malformed input never
     // blocks other printing.
     GarviVex.Printer.Core.EscPosReceipt.Validate(bytes);
@@ -44,24 +44,24 @@ if (args.FirstOrDefault() == "--elevated-pair")
     using var deadline = new CancellationTokenSource(TimeSpan.FromSeconds(120));
     using var bootstrap = new NamedPipeClientStream(".", "GarviVex.PrinterSetup." + args[1], PipeDirection.InOut, PipeOptions.Asynchronous, TokenImpersonationLevel.Identification);
     await bootstrap.ConnectAsync(deadline.Token);
-    await PipeProtocol.Write(bootstrap, new { id = "ready" }, deadline.Token);
-    var value = await PipeProtocol.Read(bootstrap, deadline.Token);
+    await GarviVex.Printer.Core.Frames.Write(bootstrap, new { id = "ready" }, deadline.Token);
+    var value = await GarviVex.Printer.Core.Frames.Read(bootstrap, deadline.Token);
     using var service = new NamedPipeClientStream(".", "GarviVex.PrinterAgent.v1.admin", PipeDirection.InOut, PipeOptions.Asynchronous, TokenImpersonationLevel.Identification);
     await service.ConnectAsync(deadline.Token);
     // The server is verified before the pairing payload is forwarded, so the value only reaches
     // the genuine admin pipe.
     ServiceClient.VerifyServer(service);
-    await PipeProtocol.Write(service, value, deadline.Token);
-    var result = await PipeProtocol.Read(service, deadline.Token);
+    await GarviVex.Printer.Core.Frames.Write(service, value, deadline.Token);
+    var result = await GarviVex.Printer.Core.Frames.Read(service, deadline.Token);
     // The service reply is relayed unchanged to the bootstrap side, and the exit code mirrors its
     // "ok" field.
-    await PipeProtocol.Write(bootstrap, result, deadline.Token);
+    await GarviVex.Printer.Core.Frames.Write(bootstrap, result, deadline.Token);
     return result.GetProperty("ok").GetBoolean() ? 0 : 1;
 }
 if (args.FirstOrDefault() == "--direct-raw")
 {
     using var deadline = new CancellationTokenSource(TimeSpan.FromSeconds(30));
-    var input = await PipeProtocol.Read(Console.OpenStandardInput(), deadline.Token);
+    var input = await GarviVex.Printer.Core.Frames.Read(Console.OpenStandardInput(), deadline.Token);
     var bytes = Convert.FromBase64String(AgentRuntime.Required(input, "bytes"));
     GarviVex.Printer.Core.EscPosReceipt.Validate(bytes);
     // The journal is per user and keyed by job id, so a repeated job id returns the recorded
@@ -72,7 +72,7 @@ if (args.FirstOrDefault() == "--direct-raw")
     // Inside the lock, direct printing is refused while the service owns the printer, so the two
     // paths never both print a job.
     var result = await journal.Execute(Guid.Parse(AgentRuntime.Required(input, "jobId")), bytes, "direct:" + queue + ":" + expiry.ToString("O"), expiry, () => { using var owner = MachineOwnership.Acquire(); if (MachineStore.Enabled()) throw new InvalidOperationException("SERVICE_OWNS_PRINTER"); NativePrinter.Write(queue, bytes, expiry); return Task.CompletedTask; }, deadline.Token);
-    await PipeProtocol.Write(Console.OpenStandardOutput(), new { ok = true, result }, deadline.Token);
+    await GarviVex.Printer.Core.Frames.Write(Console.OpenStandardOutput(), new { ok = true, result }, deadline.Token);
     return 0;
 }
 var builder = Host.CreateApplicationBuilder(args);
