@@ -36,7 +36,8 @@ public sealed class CoreTests
         // The top row becomes the right-hand column.
         var rotated = raster.RotateClockwise();
         Assert.Equal((2, 16, (byte)0x40), (rotated.Width, rotated.Height, rotated.Bits[0]));
-        Assert.Equal((16, 2), (raster.Fit(1000, 1000, 203, 203).DotWidth, raster.Fit(1000, 1000, 203, 203).DotHeight));
+        var roomy = raster.Fit(1000, 1000, 203, 203);
+        Assert.Equal((16, 2), (roomy.DotWidth, roomy.DotHeight));
         // A page only four dots wide takes the label turned.
         var (bitmap, dotWidth, dotHeight) = raster.Fit(4, 100, 203, 203);
         Assert.Equal((2, 2, 16), (bitmap.Width, dotWidth, dotHeight));
