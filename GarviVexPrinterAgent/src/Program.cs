@@ -15,7 +15,7 @@ if (args.FirstOrDefault()=="--setup") { return await ServiceClient.Setup(); }
 // gate; anyone outside the agent's service SID gets exit code 5.
 if (args.FirstOrDefault() is "--service-raw" or "--service-label")
 {
-    var sid = (SecurityIdentifier?)new NTAccount("NT SERVICE","GarviVexPrinterAgent").Translate(typeof(SecurityIdentifier));
+    var sid = new NTAccount("NT SERVICE",MachineStore.ServiceName).Translate(typeof(SecurityIdentifier));
     if (WindowsIdentity.GetCurrent().Groups?.Contains(sid)!=true) return 5;
     // One 30-second budget covers reading the request, so a stalled parent cannot hold the process
     // open.
@@ -76,7 +76,7 @@ if (args.FirstOrDefault() == "--direct-raw")
     return 0;
 }
 var builder = Host.CreateApplicationBuilder(args);
-builder.Services.AddWindowsService(options => options.ServiceName = "GarviVexPrinterAgent");
+builder.Services.AddWindowsService(options => options.ServiceName = MachineStore.ServiceName);
 builder.Services.AddSingleton<MachineStore>();
 builder.Services.AddSingleton<AgentRuntime>();
 builder.Services.AddHostedService<PrinterWorker>();

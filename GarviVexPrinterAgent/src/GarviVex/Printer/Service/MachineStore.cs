@@ -57,11 +57,11 @@ internal sealed class MachineStore
         var inherit=System.Security.AccessControl.InheritanceFlags.ContainerInherit|System.Security.AccessControl.InheritanceFlags.ObjectInherit;
         // These rules inherit to files and subfolders, so anything the service creates later under
         // Root gets the same three full-control entries. Other users get no access at all.
-        foreach (var sid in new[]{new SecurityIdentifier(WellKnownSidType.LocalSystemSid,null),new SecurityIdentifier(WellKnownSidType.BuiltinAdministratorsSid,null),(SecurityIdentifier)new NTAccount(@"NT SERVICE\GarviVexPrinterAgent").Translate(typeof(SecurityIdentifier))}) serviceAcl.AddAccessRule(new System.Security.AccessControl.FileSystemAccessRule(sid,System.Security.AccessControl.FileSystemRights.FullControl,inherit,System.Security.AccessControl.PropagationFlags.None,System.Security.AccessControl.AccessControlType.Allow));
+        foreach (var sid in new[]{new SecurityIdentifier(WellKnownSidType.LocalSystemSid,null),new SecurityIdentifier(WellKnownSidType.BuiltinAdministratorsSid,null),(SecurityIdentifier)new NTAccount(@"NT SERVICE\"+ServiceName).Translate(typeof(SecurityIdentifier))}) serviceAcl.AddAccessRule(new System.Security.AccessControl.FileSystemAccessRule(sid,System.Security.AccessControl.FileSystemRights.FullControl,inherit,System.Security.AccessControl.PropagationFlags.None,System.Security.AccessControl.AccessControlType.Allow));
         var d2=new DirectoryInfo(Root);if(d2.Exists)ValidateDirectory(Root);else d2.Create(serviceAcl);d2.SetAccessControl(serviceAcl);
         using var registry=Microsoft.Win32.Registry.LocalMachine.CreateSubKey(@"Software\GarviVex\PrinterAgent");
         var registrySecurity=new System.Security.AccessControl.RegistrySecurity();registrySecurity.SetOwner(admins);registrySecurity.SetAccessRuleProtection(true,false);
-        foreach(var sid in new[]{new SecurityIdentifier(WellKnownSidType.LocalSystemSid,null),new SecurityIdentifier(WellKnownSidType.BuiltinAdministratorsSid,null),(SecurityIdentifier)new NTAccount(@"NT SERVICE\GarviVexPrinterAgent").Translate(typeof(SecurityIdentifier))})registrySecurity.AddAccessRule(new System.Security.AccessControl.RegistryAccessRule(sid,System.Security.AccessControl.RegistryRights.FullControl,System.Security.AccessControl.InheritanceFlags.None,System.Security.AccessControl.PropagationFlags.None,System.Security.AccessControl.AccessControlType.Allow));
+        foreach(var sid in new[]{new SecurityIdentifier(WellKnownSidType.LocalSystemSid,null),new SecurityIdentifier(WellKnownSidType.BuiltinAdministratorsSid,null),(SecurityIdentifier)new NTAccount(@"NT SERVICE\"+ServiceName).Translate(typeof(SecurityIdentifier))})registrySecurity.AddAccessRule(new System.Security.AccessControl.RegistryAccessRule(sid,System.Security.AccessControl.RegistryRights.FullControl,System.Security.AccessControl.InheritanceFlags.None,System.Security.AccessControl.PropagationFlags.None,System.Security.AccessControl.AccessControlType.Allow));
         // Authenticated users can read the key but not write to it, so Enabled and
         // FloristOperatorSid can only be changed by System, Administrators or the service.
         registrySecurity.AddAccessRule(new System.Security.AccessControl.RegistryAccessRule(new SecurityIdentifier(WellKnownSidType.AuthenticatedUserSid,null),System.Security.AccessControl.RegistryRights.ExecuteKey,System.Security.AccessControl.AccessControlType.Allow));
@@ -84,7 +84,7 @@ internal sealed class MachineStore
     {
         var d=new DirectoryInfo(path);if((d.Attributes&FileAttributes.ReparsePoint)!=0)throw new IOException("UNTRUSTED_SERVICE_PATH");
         var owner=(SecurityIdentifier)d.GetAccessControl().GetOwner(typeof(SecurityIdentifier))!;
-        var service=(SecurityIdentifier)new NTAccount(@"NT SERVICE\GarviVexPrinterAgent").Translate(typeof(SecurityIdentifier));
+        var service=(SecurityIdentifier)new NTAccount(@"NT SERVICE\"+ServiceName).Translate(typeof(SecurityIdentifier));
         // Only System, Administrators or the service account may own the folder, because an owner
         // can rewrite its ACL.
         if(!owner.IsWellKnown(WellKnownSidType.LocalSystemSid)&&!owner.IsWellKnown(WellKnownSidType.BuiltinAdministratorsSid)&&owner!=service)throw new IOException("UNTRUSTED_SERVICE_OWNER");
