@@ -45,20 +45,20 @@ internal sealed class MachineStore
         // The parent folder is owned by Administrators, and its inherited rules are dropped.
         // System and Administrators get full control, and authenticated users get read and execute
         // only.
-        var d=new DirectoryInfo(Path.GetDirectoryName(Root)!); var acl=new System.Security.AccessControl.DirectorySecurity(); SecurityIdentifier system=new(WellKnownSidType.LocalSystemSid,null); SecurityIdentifier admins=new(WellKnownSidType.BuiltinAdministratorsSid,null); acl.SetOwner(admins);
+        var parent=new DirectoryInfo(Path.GetDirectoryName(Root)!); var acl=new System.Security.AccessControl.DirectorySecurity(); SecurityIdentifier system=new(WellKnownSidType.LocalSystemSid,null); SecurityIdentifier admins=new(WellKnownSidType.BuiltinAdministratorsSid,null); acl.SetOwner(admins);
         acl.SetAccessRuleProtection(true,false);
         foreach (var sid in new[]{system,admins}) acl.AddAccessRule(new System.Security.AccessControl.FileSystemAccessRule(sid,System.Security.AccessControl.FileSystemRights.FullControl,System.Security.AccessControl.AccessControlType.Allow));
         acl.AddAccessRule(new System.Security.AccessControl.FileSystemAccessRule(new SecurityIdentifier(WellKnownSidType.AuthenticatedUserSid,null),System.Security.AccessControl.FileSystemRights.ReadAndExecute,System.Security.AccessControl.AccessControlType.Allow));
         // A folder that already exists must pass the owner and reparse checks before its ACL is
         // replaced. A new folder is created with the ACL already in place.
-        if(d.Exists)ValidateDirectory(d.FullName);else d.Create(acl); d.SetAccessControl(acl);
+        if(parent.Exists)ValidateDirectory(parent.FullName);else parent.Create(acl); parent.SetAccessControl(acl);
         var serviceAcl=new System.Security.AccessControl.DirectorySecurity();
         serviceAcl.SetOwner(admins);serviceAcl.SetAccessRuleProtection(true,false);
         var inherit=System.Security.AccessControl.InheritanceFlags.ContainerInherit|System.Security.AccessControl.InheritanceFlags.ObjectInherit;
         // These rules inherit to files and subfolders, so anything the service creates later under
         // Root gets the same three full-control entries. Other users get no access at all.
         foreach (var sid in new[]{new SecurityIdentifier(WellKnownSidType.LocalSystemSid,null),new SecurityIdentifier(WellKnownSidType.BuiltinAdministratorsSid,null),(SecurityIdentifier)new NTAccount(@"NT SERVICE\"+ServiceName).Translate(typeof(SecurityIdentifier))}) serviceAcl.AddAccessRule(new System.Security.AccessControl.FileSystemAccessRule(sid,System.Security.AccessControl.FileSystemRights.FullControl,inherit,System.Security.AccessControl.PropagationFlags.None,System.Security.AccessControl.AccessControlType.Allow));
-        var d2=new DirectoryInfo(Root);if(d2.Exists)ValidateDirectory(Root);else d2.Create(serviceAcl);d2.SetAccessControl(serviceAcl);
+        var rootDirectory=new DirectoryInfo(Root);if(rootDirectory.Exists)ValidateDirectory(Root);else rootDirectory.Create(serviceAcl);rootDirectory.SetAccessControl(serviceAcl);
         using var registry=Microsoft.Win32.Registry.LocalMachine.CreateSubKey(@"Software\GarviVex\PrinterAgent");
         var registrySecurity=new System.Security.AccessControl.RegistrySecurity();registrySecurity.SetOwner(admins);registrySecurity.SetAccessRuleProtection(true,false);
         foreach(var sid in new[]{new SecurityIdentifier(WellKnownSidType.LocalSystemSid,null),new SecurityIdentifier(WellKnownSidType.BuiltinAdministratorsSid,null),(SecurityIdentifier)new NTAccount(@"NT SERVICE\"+ServiceName).Translate(typeof(SecurityIdentifier))})registrySecurity.AddAccessRule(new System.Security.AccessControl.RegistryAccessRule(sid,System.Security.AccessControl.RegistryRights.FullControl,System.Security.AccessControl.InheritanceFlags.None,System.Security.AccessControl.PropagationFlags.None,System.Security.AccessControl.AccessControlType.Allow));
