@@ -21,20 +21,20 @@ public sealed record DriverLabelRaster(int Width, int Height, byte[] Bits)
         var width = 0; var height = 0;
         while (!remaining.IsEmpty)
         {
-            ReadOnlySpan<byte> h = [0x1D, 0x76, 0x30, 0x00];
-            if (remaining.Length < 8 || !remaining.StartsWith(h)) throw new InvalidDataException("INVALID_LABEL_STRIP");
-            var w = System.Buffers.Binary.BinaryPrimitives.ReadUInt16LittleEndian(remaining[4..]);
+            ReadOnlySpan<byte> header = [0x1D, 0x76, 0x30, 0x00];
+            if (remaining.Length < 8 || !remaining.StartsWith(header)) throw new InvalidDataException("INVALID_LABEL_STRIP");
+            var widthBytes = System.Buffers.Binary.BinaryPrimitives.ReadUInt16LittleEndian(remaining[4..]);
             var strip = System.Buffers.Binary.BinaryPrimitives.ReadUInt16LittleEndian(remaining[6..]);
             // Every strip must share one byte width, 1–72 bytes (8–576 dots), with 1–128 rows and
             // all its data present.
-            if (w < 1 || w > 72 || strip < 1 || strip > 128 || remaining.Length - 8 < w * strip || (width != 0 && width != w * 8)) throw new InvalidDataException("INVALID_LABEL_DIMENSIONS");
-            width = w * 8; height += strip;
+            if (widthBytes < 1 || widthBytes > 72 || strip < 1 || strip > 128 || remaining.Length - 8 < widthBytes * strip || (width != 0 && width != widthBytes * 8)) throw new InvalidDataException("INVALID_LABEL_DIMENSIONS");
+            width = widthBytes * 8; height += strip;
             // Caps the total rows so the bitmap stays bounded whatever the number of strips.
             if (height > 32_000) throw new InvalidDataException("LABEL_TOO_TALL");
             remaining = remaining[8..];
             // Each row is copied, then zero-padded out to the stride so rows line up for
             // RotateClockwise.
-            for (var y = 0; y < strip; y++) { data.Write(remaining[..w]); for (var x = w; x < Stride(width); x++) data.WriteByte(0); remaining = remaining[w..]; }
+            for (var y = 0; y < strip; y++) { data.Write(remaining[..widthBytes]); for (var x = widthBytes; x < Stride(width); x++) data.WriteByte(0); remaining = remaining[widthBytes..]; }
         }
         if (height == 0) throw new InvalidDataException("EMPTY_LABEL");
         return new DriverLabelRaster(width, height, data.ToArray());

@@ -58,8 +58,8 @@ public static class EscPosReceipt
                         (byte)'A' => length == 4 && op[2] == '2' && op[3] == 0,
                         (byte)'C' => length == 3 && op[2] is >= 1 and <= 16,
                         (byte)'E' => length == 3 && op[2] is >= (byte)'0' and <= (byte)'3',
-                        (byte)'P' => op[2] == (byte)'0',
-                        (byte)'Q' => length == 3 && op[2] == (byte)'0',
+                        (byte)'P' => op[2] == '0',
+                        (byte)'Q' => length == 3 && op[2] == '0',
                         _ => false
                     }) { i += length; continue; }
                     throw new InvalidDataException("Unsupported QR operation");
